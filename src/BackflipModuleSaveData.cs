@@ -1,0 +1,7 @@
+namespace Celeste.Mod.Backflip;
+
+public class BackflipModuleSaveData : EverestModuleSaveData {
+    public BackflipModuleSaveData() { }
+
+    public int MaxCombo { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Celeste.Mod.Backflip;
+
+public class BackflipModuleSession : EverestModuleSession {
+    public BackflipModuleSession() { }
+}
