@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class CelesteTests : IDisposable {
     readonly BackflipModule module = new();
