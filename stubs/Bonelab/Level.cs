@@ -30,9 +30,7 @@ public class Level {
     }
 
     static GameObject Solid(Transform parent, string name, Vector3 position, Vector3 halfExtents) {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.position = position;
+        GameObject go = Child(parent, name, position);
         go.AddComponent<Collider>().halfExtents = halfExtents;
         return go;
     }
@@ -52,9 +50,7 @@ public class Level {
 
         PhysicsRig body = rig.physicsRig = Child(root.transform, "PhysicsRig", Vector3.zero).AddComponent<PhysicsRig>();
         Rigidbody Part(string part, Vector3 at, float mass) {
-            GameObject go = Child(body.transform, part, at);
-            go.AddComponent<Collider>();
-            var rb = go.AddComponent<Rigidbody>();
+            var rb = Solid(body.transform, part, at, Vector3.one * 0.1f).AddComponent<Rigidbody>();
             rb.mass = mass;
             return rb;
         }

@@ -53,7 +53,6 @@ public class CelesteTests : IDisposable {
         player.Sprite.Rotation = MathF.PI;
         player.Hair.AfterUpdate();
         Assert.Equal(player.Sprite.RenderPosition + new Vector2(-3f, -10f), player.Hair.Nodes[1]);
-        Everest.Register(module);
     }
 
     [Theory]
