@@ -10,7 +10,7 @@ namespace BackFlip;
 /// </summary>
 internal class ViewRotator
 {
-    Transform _space;
+    Transform _space, _headset;
     Vector3 _axis, _pivotInSpace;
     Vector3 _truePos, _appliedPos;
     Quaternion _trueRot, _appliedRot;
@@ -27,7 +27,7 @@ internal class ViewRotator
     public Quaternion Rotation => Quaternion.AngleAxis(Angle, _axis);
 
     /// <summary>The pivot now, in world space: it rides along with the tracking space.</summary>
-    public Vector3 Pivot => _space != null ? _space.position + _space.rotation * _pivotInSpace : Vector3.zero;
+    public Vector3 Pivot => _space.position + _space.rotation * _pivotInSpace;
 
     /// <summary>The tracking origin: the headset's parent, null without a rig.</summary>
     public static Transform TrackingSpace()
@@ -42,6 +42,7 @@ internal class ViewRotator
         Transform space = TrackingSpace();
         if (space == null) return "no tracking space";
         _space = space;
+        _headset = Player.ControllerRig.headset;
         _axis = axis.normalized;
         _pivotInSpace = space.InverseTransformPoint(pivot);
         Angle = 0f;
@@ -55,7 +56,7 @@ internal class ViewRotator
     /// <summary>Note the space's true pose and set the turned (or pinned) one.</summary>
     public void ApplyForRender()
     {
-        if (!_turning || _space == null) return;
+        if (!_turning) return;
         if (_recovering)
         {
             _recoverClock += Time.deltaTime;
@@ -77,9 +78,7 @@ internal class ViewRotator
         }
         _space.SetPositionAndRotation(_appliedPos, _appliedRot);
         _applied = true;
-        Transform headset = Player.ControllerRig != null ? Player.ControllerRig.headset : null;
-        Quaternion view = headset != null ? headset.rotation : _appliedRot;
-        MaxTilt = Mathf.Max(MaxTilt, Vector3.Angle(view * Vector3.up, Vector3.up));
+        MaxTilt = Mathf.Max(MaxTilt, Vector3.Angle(_headset.rotation * Vector3.up, Vector3.up));
     }
 
     /// <summary>Put the noted pose back, once.</summary>
@@ -87,7 +86,6 @@ internal class ViewRotator
     {
         if (!_applied) return;
         _applied = false;
-        if (_space == null) return;
         if (_space.position != _appliedPos || _space.rotation != _appliedRot) RestoreMisses++;
         _space.SetPositionAndRotation(_truePos, _trueRot);
     }
@@ -95,7 +93,7 @@ internal class ViewRotator
     /// <summary>Go on from the angle reached to a full turn over that time, then stop.</summary>
     public void BeginRecover(float seconds)
     {
-        if (!_turning || seconds <= 0f) { End(); return; }
+        if (seconds <= 0f) { End(); return; }
         _recovering = true;
         _recoverFrom = Angle;
         _recoverTime = seconds;

@@ -89,12 +89,12 @@ namespace MonoMod.Cil {
         private static readonly Dictionary<short, SreOpCode> opCodes = typeof(System.Reflection.Emit.OpCodes)
             .GetFields().Select(f => (SreOpCode) f.GetValue(null)).ToDictionary(o => o.Value);
 
-        public int Index { get; set; }
+        private int index;
 
         public bool TryGotoNext(params Func<CodeInstruction, bool>[] predicates) {
-            for (int i = Index; i + predicates.Length <= context.Instrs.Count; i++) {
+            for (int i = index; i + predicates.Length <= context.Instrs.Count; i++) {
                 if (predicates.Select((match, j) => match(context.Instrs[i + j])).All(m => m)) {
-                    Index = i;
+                    index = i;
                     return true;
                 }
             }
@@ -102,13 +102,13 @@ namespace MonoMod.Cil {
         }
 
         public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode) {
-            context.Instrs.Insert(Index++, new CodeInstruction(opCodes[opcode.Value]));
+            context.Instrs.Insert(index++, new CodeInstruction(opCodes[opcode.Value]));
             return this;
         }
 
         /// <summary>Emits a call to the delegate's static method.</summary>
         public void EmitDelegate<T>(T cb) where T : Delegate {
-            context.Instrs.Insert(Index++, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, cb.Method));
+            context.Instrs.Insert(index++, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, cb.Method));
         }
     }
 

@@ -103,7 +103,7 @@ public class Component {
 public class Coroutine : Component {
     private readonly IEnumerator routine;
     private readonly bool removeOnComplete;
-    public bool Finished { get; private set; }
+    private bool finished;
 
     public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) : base(true, false) {
         routine = functionCall;
@@ -111,8 +111,8 @@ public class Coroutine : Component {
     }
 
     public override void Update() {
-        if (Finished || routine.MoveNext()) return;
-        Finished = true;
+        if (finished || routine.MoveNext()) return;
+        finished = true;
         if (removeOnComplete) RemoveSelf();
     }
 }
