@@ -98,7 +98,7 @@ public class BackflipComponent : Component {
     }
 
     private Vector2 GetPositionalOffset(PlayerSprite sprite) {
-        float p = sprite.Rotation;
-        return 8f * new Vector2(-MathF.Sin(p), MathF.Cos(p) - 1f);
+        float angle = sprite.Rotation;
+        return 8f * new Vector2(-MathF.Sin(angle), MathF.Cos(angle) - 1f);
     }
 }

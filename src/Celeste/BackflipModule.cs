@@ -54,10 +54,8 @@ public class BackflipModule : EverestModule {
     private static Vector2 FixHairOffset(Vector2 vanillaPos, PlayerHair self) {
         if (self.Entity is not Player p || p.Dead) return vanillaPos;
         var sprite = p.Sprite;
-        float rot = sprite.Rotation;
-        Vector2 trans = vanillaPos - sprite.RenderPosition;
-        Vector2 rotated = trans.Rotate(rot);
-        return sprite.RenderPosition + rotated;
+        Vector2 offset = vanillaPos - sprite.RenderPosition;
+        return sprite.RenderPosition + offset.Rotate(sprite.Rotation);
     }
 
     private void RegisterPlayerComponent(Player player) {

@@ -84,9 +84,9 @@ public class ComboDisplay : Entity {
         if (Show) {
             float barHeight = ActiveFont.Measure(DisplayText).Y * 1.5f * scale;
             float timerBarWidth = TimerBarWidth * this.ExpirationTimerLerp;
-            Vector2 mmpp = center + new Vector2(-timerBarWidth * 0.5f, barHeight * 0.5f);
-            Vector2 hmpp = center + new Vector2(timerBarWidth * 0.5f, barHeight * 0.5f);
-            Draw.Line(mmpp, hmpp, textColor, 8f);
+            Vector2 barLeft = center + new Vector2(-timerBarWidth * 0.5f, barHeight * 0.5f);
+            Vector2 barRight = center + new Vector2(timerBarWidth * 0.5f, barHeight * 0.5f);
+            Draw.Line(barLeft, barRight, textColor, 8f);
         }
     }
 
