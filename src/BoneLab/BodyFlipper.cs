@@ -212,13 +212,13 @@ internal class BodyFlipper
         if (mass <= 0f) return;
         _com = sum / mass;
 
-        Vector3 newCom = momentum / mass;
+        Vector3 newComVel = momentum / mass;
 
         // Clamp the acceleration: anything far from free fall since last step is rejected.
         if (_haveComVel)
         {
             Vector3 pred = _comVel + Physics.gravity * dt;
-            if ((newCom - pred).sqrMagnitude > 0.25f) { newCom = pred; Clamps++; }
+            if ((newComVel - pred).sqrMagnitude > 0.25f) { newComVel = pred; Clamps++; }
         }
 
         switch (_pivotMode)
@@ -235,12 +235,12 @@ internal class BodyFlipper
         }
 
         if (_pivotMode == FlipPivot.Hips)
-            _pivotVel = newCom;
+            _pivotVel = newComVel;
         else
             // Other pivots fall ballistically from the velocity they started with.
-            _pivotVel = _haveComVel ? _pivotVel + Physics.gravity * dt : newCom;
+            _pivotVel = _haveComVel ? _pivotVel + Physics.gravity * dt : newComVel;
 
-        _comVel = newCom;
+        _comVel = newComVel;
         _haveComVel = true;
 
         // The core bodies: ω, and velocity taken from each body's own location relative to the pivot.
@@ -303,7 +303,7 @@ internal class BodyFlipper
         PhysicsRig rig = Player.PhysicsRig;
         if (rig == null) { _all.Clear(); return; }
 
-        Transform hips = ((Rig)rig).m_pelvis;
+        Transform hips = rig.m_pelvis;
         rig.TurnOnRig();
         rig.UnRagdollRig();
 

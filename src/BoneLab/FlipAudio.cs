@@ -73,15 +73,15 @@ internal class FlipAudio
     static AudioClip MakeWind()
     {
         int n = Rate * 2;
-        int copy = Rate / 10;  // 100 ms crossfade at the loop point
-        float[] raw = new float[n + copy];
+        int tail = Rate / 10;  // 100 ms crossfade at the loop point
+        float[] raw = new float[n + tail];
         System.Random rng = new System.Random(1234);
-        float w1 = 0f, low1 = 0f;
+        float walk = 0f, low = 0f;
         for (int i = 0; i < raw.Length; i++)
         {
-            w1 = Mathf.Clamp(w1 + ((float)rng.NextDouble() * 2f - 1f) * 0.06f, -1f, 1f) * 0.998f;
-            low1 += (w1 - low1) * 0.20f;   // ~1.4 kHz
-            raw[i] = low1;
+            walk = Mathf.Clamp(walk + ((float)rng.NextDouble() * 2f - 1f) * 0.06f, -1f, 1f) * 0.998f;
+            low += (walk - low) * 0.20f;   // ~1.4 kHz
+            raw[i] = low;
         }
         float peak = 0.0001f;
         for (int i = 0; i < raw.Length; i++) peak = Mathf.Max(peak, Mathf.Abs(raw[i]));
@@ -90,7 +90,7 @@ internal class FlipAudio
         for (int i = 0; i < n; i++)
         {
             float v = raw[i];
-            if (i < copy) v = Mathf.Lerp(raw[n + i], v, i / (float)copy);
+            if (i < tail) v = Mathf.Lerp(raw[n + i], v, i / (float)tail);
             s[i] = v / peak * 0.8f;
         }
         return ToClip("BackFlipWind", s);
