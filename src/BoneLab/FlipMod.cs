@@ -32,7 +32,7 @@ namespace BackFlip
         private MelonPreferences_Entry<float> _handMult;
         private MelonPreferences_Entry<float> _jumpPower;
         private MelonPreferences_Entry<float> _spinSpeed;
-        private MelonPreferences_Entry<float> _drift;
+        private MelonPreferences_Entry<float> _travel;
         private MelonPreferences_Entry<float> _kickFootSpeed;
         private MelonPreferences_Entry<float> _kickForce;
         private MelonPreferences_Entry<float> _kickDamage;
@@ -66,6 +66,7 @@ namespace BackFlip
         private const float CompleteBlendTime = 0.15f;
         private const float MinFlipDuration = 0.4f;
         private const float MaxFlipDuration = 1.4f;
+        private const float RayLift = 0.1f;        // m: ground rays start this far above the feet
 
         // Flip triggering: the game's jump, caught by a Harmony postfix on RemapRig.Jump.
         // Falls back to the A button if that fails. The hands supply the speed and the
@@ -98,7 +99,7 @@ namespace BackFlip
             _handMult = _cat.CreateEntry("HandSpeedMultiplier", 1f);
             _jumpPower = _cat.CreateEntry("FlipJumpPower", 4.2f);
             _spinSpeed = _cat.CreateEntry("FlipSpinSpeed", 1f);
-            _drift = _cat.CreateEntry("FlipTravel", 1f);
+            _travel = _cat.CreateEntry("FlipTravel", 1f);
             _invert = _cat.CreateEntry("InvertDirection", false);
             _bodyFollow = _cat.CreateEntry("BodyFollowsFlip", true);
             _pivot = _cat.CreateEntry("RotateAround", FlipPivot.Hips);
@@ -232,8 +233,8 @@ namespace BackFlip
                 0.2f, 2.5f, 8f, v => Save(_jumpPower, v));
             page.CreateFloat("Spin Speed", Color.yellow, _spinSpeed.Value,
                 0.05f, 0.6f, 2f, v => Save(_spinSpeed, v));
-            page.CreateFloat("Flip Travel", Color.yellow, _drift.Value,
-                0.25f, 0f, 4f, v => Save(_drift, v));
+            page.CreateFloat("Flip Travel", Color.yellow, _travel.Value,
+                0.25f, 0f, 4f, v => Save(_travel, v));
             page.CreateFloat("Landing Recover Time (s)", Color.yellow, _recoverTime.Value,
                 0.05f, 0f, 2f, v => Save(_recoverTime, v));
             page.CreateBool("Invert Direction", Color.white, _invert.Value,
@@ -562,15 +563,15 @@ namespace BackFlip
             // The bigger the effort, the higher the jump.
             Vector3 current = AverageVelocity();
             float up = _jumpPower.Value + effort * 1.6f;
-            Vector3 kick = flatDir * _drift.Value * (0.6f + 0.4f * effort);
-            _launchVel = new Vector3(current.x + kick.x, Mathf.Max(current.y, up), current.z + kick.z);
+            Vector3 push = flatDir * _travel.Value * (0.6f + 0.4f * effort);
+            _launchVel = new Vector3(current.x + push.x, Mathf.Max(current.y, up), current.z + push.z);
 
             // The turn is fitted to the expected flight time.
             float g = -Physics.gravity.y;
             float drop = DropBelowFeet();
             float airtime = (_launchVel.y + Mathf.Sqrt(_launchVel.y * _launchVel.y + 2f * g * drop)) / g;
             float curveShare = Mathf.Lerp(0.88f, 0.78f, effort);
-            _flipDuration = Mathf.Clamp(airtime * curveShare / Mathf.Max(LaunchTime, _spinSpeed.Value),
+            _flipDuration = Mathf.Clamp(airtime * curveShare / Mathf.Max(0.1f, _spinSpeed.Value),
                                         MinFlipDuration, MaxFlipDuration);
             _flipTimer = 0f;
             _flipClock = 0f;
@@ -636,14 +637,14 @@ namespace BackFlip
         private float DropBelowFeet()
         {
             RaycastHit[] hits = Physics.RaycastAll(
-                Player.PhysicsRig.feet.transform.position + Vector3.up * LaunchTime,
+                Player.PhysicsRig.feet.transform.position + Vector3.up * RayLift,
                 Vector3.down, 10f, -1, QueryTriggerInteraction.Ignore);
             Transform rig = Player.RigManager.transform;
             float below = 10f;
             for (int i = 0; i < hits.Length; i++)
                 if (!hits[i].collider.transform.IsChildOf(rig))
                     below = Mathf.Min(below, hits[i].distance);
-            return Mathf.Max(0f, below - LaunchTime);
+            return Mathf.Max(0f, below - RayLift);
         }
 
         private void FixedFlip(float dt, bool grounded)
@@ -765,7 +766,7 @@ namespace BackFlip
         private bool IsGrounded()
         {
             RaycastHit[] hits = Physics.RaycastAll(
-                Player.PhysicsRig.feet.transform.position + Vector3.up * LaunchTime,
+                Player.PhysicsRig.feet.transform.position + Vector3.up * RayLift,
                 Vector3.down, 0.2f, -1, QueryTriggerInteraction.Ignore);
             Transform rig = Player.RigManager.transform;
             for (int i = 0; i < hits.Length; i++)
