@@ -44,10 +44,6 @@ namespace Il2CppSLZ.Marrow {
         public void Haptic_Hit(float amplitude) => pulses.Add("hit " + amplitude.ToString("F2"));
     }
 
-    public class Rig : MonoBehaviour {
-        public Transform m_pelvis;
-    }
-
     public class PhysTorso {
         public Rigidbody rbPelvis, rbChest, rbNeck, rbHead;
     }
@@ -70,7 +66,8 @@ namespace Il2CppSLZ.Marrow {
     }
 
     /// <summary>Unless ragdolled, the rig holds its body standing on the feet in its rest pose.</summary>
-    public class PhysicsRig : Rig {
+    public class PhysicsRig : MonoBehaviour {
+        public Transform m_pelvis;
         public PhysTorso torso = new();
         public Rigidbody feet, knee;
         public float footballRadius = 0.09f;
