@@ -59,6 +59,7 @@ namespace BackFlip
         private bool _wasAirborne;
         private float _landingThudUntil = -1f;
         private Vector3 _launchVel;
+        private const float RayLift = 0.1f;        // m: ground rays start this far above the feet
 
         // Flip timing.
         private const float LaunchTime = 0.1f;     // seconds holding the launch velocity
@@ -66,7 +67,6 @@ namespace BackFlip
         private const float CompleteBlendTime = 0.15f;
         private const float MinFlipDuration = 0.4f;
         private const float MaxFlipDuration = 1.4f;
-        private const float RayLift = 0.1f;        // m: ground rays start this far above the feet
 
         // Flip triggering: the game's jump, caught by a Harmony postfix on RemapRig.Jump.
         // Falls back to the A button if that fails. The hands supply the speed and the
